@@ -14,3 +14,11 @@ internal enum HomeTab
     Sharing,
     Profile
 }
+
+public partial class MainWindow : Window
+{
+    public MainWindow(string[] args)
+    {
+        InitializeComponent();
+    }
+}

@@ -11,7 +11,7 @@ namespace Zero.Windows.Core
 {
     public sealed class SupabaseRemoteRegistry
     {
-        private const string DefaultWebsiteUrl = "https://www.product-site.example/";
+        internal const string DefaultWebsiteUrl = "https://www.product-site.example/";
         private const string DevicesTable = "zero_devices";
         private const string RequestsTable = "zero_remote_requests";
         private const string TrustsTable = "zero_remote_trusts";
