@@ -16,7 +16,7 @@ namespace Zero.Windows.Tests
     {
         public const string Key = "test-key";
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
-        private readonly SupabaseStub _stub;
+        public readonly SupabaseStub Stub;
         public readonly string ZeroFolder;
 
         public StubServer(bool configured = true, string key = Key)
@@ -28,8 +28,8 @@ namespace Zero.Windows.Tests
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            _stub = new SupabaseStub(port, Key, "turn:127.0.0.1:3478");
-            if (configured) File.WriteAllText(Path.Combine(ZeroFolder, "zero.supabase.json"), Json.Serialize(new { url = _stub.Url, key }));
+            Stub = new SupabaseStub(port, Key, "turn:127.0.0.1:3478");
+            if (configured) File.WriteAllText(Path.Combine(ZeroFolder, "zero.supabase.json"), Json.Serialize(new { url = Stub.Url, key }));
         }
 
         public static string MinutesAgo(double minutes) { return DateTime.UtcNow.AddMinutes(-minutes).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"); }
@@ -47,13 +47,13 @@ namespace Zero.Windows.Tests
             using (var client = new WebClient())
             {
                 client.Headers["apikey"] = Key;
-                return body == null ? client.DownloadString(_stub.Url + path) : client.UploadString(_stub.Url + path, body);
+                return body == null ? client.DownloadString(Stub.Url + path) : client.UploadString(Stub.Url + path, body);
             }
         }
 
         public void Dispose()
         {
-            _stub.Dispose();
+            Stub.Dispose();
             Directory.Delete(Path.GetDirectoryName(ZeroFolder), true);
         }
     }
