@@ -89,20 +89,22 @@ public partial class MainWindow : Window
             _discovery.Start();
         }
         ContactsPanel.IsEnabled = ClaimPanel.IsEnabled = availability.RemoteCastEnabled;
-        if (availability.RemoteCastEnabled)
+        if (!availability.RemoteCastEnabled)
         {
-            var trusted = _trustedIds.ToList();
-            // Refresh first: it says so when remote sync is not configured.
-            Run(() =>
-            {
-                _registry.Refresh(_identity.DeviceId, trusted);
-                return _registry.FetchTrustedRemoteDevices(_identity.DeviceId);
-            }, devices =>
-            {
-                foreach (var device in devices) Put(_contacts, device);
-            });
+            Tick();
+            return;
         }
-        Tick();
+        var trusted = _trustedIds.ToList();
+        // Presence first: Refresh also says so when remote sync is not configured. Ticks follow.
+        Run(() =>
+        {
+            _registry.Refresh(_identity.DeviceId, trusted);
+            return _registry.FetchTrustedRemoteDevices(_identity.DeviceId);
+        }, devices =>
+        {
+            foreach (var device in devices) Put(_contacts, device);
+            _timer.Start();
+        }, _timer.Start);
     }
 
     /// <summary>
