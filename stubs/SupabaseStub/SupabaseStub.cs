@@ -110,12 +110,12 @@ namespace Zero.Windows.Stubs
             if (method == "POST" && path == "/rest/v1/rpc/zero_consume_free_cast_quota") { body = ConsumeQuota(input); return 200; }
             if (method == "POST" && path == "/functions/v1/zero-turn-credentials") { body = TurnCredentials(input); return 200; }
             List<Dictionary<string, object>> table;
-            if (!path.StartsWith("/rest/v1/", StringComparison.Ordinal) || !_tables.TryGetValue(path.Substring(9), out table))
+            var name = path.StartsWith("/rest/v1/", StringComparison.Ordinal) ? path.Substring(9) : string.Empty;
+            if (!_tables.TryGetValue(name, out table))
             {
                 body = Error("relation \"" + path + "\" does not exist");
                 return 404;
             }
-            var name = path.Substring(9);
             var matched = table.Where(row => query.All(filter => Matches(row, filter))).ToList();
             if (method == "GET")
             {
