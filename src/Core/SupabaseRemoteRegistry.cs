@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -149,7 +150,7 @@ namespace Zero.Windows.Core
                 { "device_name", Environment.MachineName },
                 { "platform", "WINDOWS" },
                 { "trusted_requesters", string.Join(",", trustedIds ?? Array.Empty<string>()) },
-                { "last_seen", DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'") }
+                { "last_seen", DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture) }
             }});
             var request = CreateRequest("/rest/v1/zero_devices?on_conflict=device_id", "POST");
             request.Headers["Prefer"] = "resolution=merge-duplicates";
@@ -430,12 +431,12 @@ namespace Zero.Windows.Core
 
         private static string UtcNow()
         {
-            return DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+            return DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
         }
 
         private static string UtcMinutesAgo(int minutes)
         {
-            return DateTime.UtcNow.AddMinutes(-minutes).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+            return DateTime.UtcNow.AddMinutes(-minutes).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
         }
 
         private static string NormalizeUid(string uid)
@@ -555,11 +556,12 @@ namespace Zero.Windows.Core
                         var loaded = json.Deserialize<RemoteSupabaseConfig>(raw) ?? new RemoteSupabaseConfig();
                         if (loaded.IsConfigured) return loaded;
                         var values = json.Deserialize<Dictionary<string, object>>(raw) ?? new Dictionary<string, object>();
-                        return new RemoteSupabaseConfig
+                        loaded = new RemoteSupabaseConfig
                         {
                             Url = Text(values, "Url") ?? Text(values, "url") ?? Text(values, "SUPABASE_URL") ?? Text(values, "supabaseUrl"),
                             Key = Text(values, "Key") ?? Text(values, "key") ?? Text(values, "SUPABASE_KEY") ?? Text(values, "supabaseKey")
                         };
+                        if (loaded.IsConfigured) return loaded;
                     }
                     catch
                     {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -32,7 +33,7 @@ namespace Zero.Windows.Tests
             if (configured) File.WriteAllText(Path.Combine(ZeroFolder, "zero.supabase.json"), Json.Serialize(new { url = Stub.Url, key }));
         }
 
-        public static string MinutesAgo(double minutes) { return DateTime.UtcNow.AddMinutes(-minutes).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"); }
+        public static string MinutesAgo(double minutes) { return DateTime.UtcNow.AddMinutes(-minutes).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture); }
 
         /// <summary>Rows written straight to a table, as the server's owner would.</summary>
         public void Insert(string table, params object[] rows) { Call("rest/v1/" + table, Json.Serialize(rows)); }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Xunit;
 using Zero.Windows.Core;
 
@@ -47,6 +49,28 @@ namespace Zero.Windows.Tests
                 Assert.Null(registry.SearchDeviceByUid("ZERO-ALPHA", "dev-a"));
                 Assert.Null(registry.SearchDeviceByUid("ZERO-OLD", "dev-b"));
                 Assert.Equal("Enter a UID to search.", Error(() => registry.SearchDeviceByUid("  ", "dev-b")));
+            }
+        }
+
+        [Fact]
+        public void PresenceAndSearchKeepGregorianTimesUnderAThaiCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                using (var server = new StubServer())
+                {
+                    new SupabaseRemoteRegistry().ClaimUid("dev-a", "alpha", new string[0]);
+                    var lastSeen = (string)server.Rows("zero_devices", "device_id=eq.dev-a")[0]["last_seen"];
+                    Assert.True(string.CompareOrdinal(lastSeen, StubServer.MinutesAgo(-1)) < 0, lastSeen);
+                    server.Insert("zero_devices", new { device_id = "dev-new", uid = "ZERO-NEW", last_seen = StubServer.MinutesAgo(1) });
+                    Assert.Equal("dev-new", new SupabaseRemoteRegistry().SearchDeviceByUid("ZERO-NEW", "dev-b").Id);
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 
