@@ -263,7 +263,7 @@ namespace Zero.Windows.Stubs
             return query.Where(pair => pair.Key == name).Select(pair => Uri.UnescapeDataString(pair.Value)).FirstOrDefault();
         }
 
-        private static string Now() { return DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"); }
+        private static string Now() { return DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture); }
 
         private string Error(string message) { return _json.Serialize(new Dictionary<string, object> { { "message", message } }); }
 
