@@ -103,7 +103,7 @@ namespace Zero.Windows.Core
         {
             try
             {
-                var request = CreateRequest("/rest/v1/zero_cast_session_limits?select=*&id=eq.global&limit=1", "GET");
+                var request = CreateRequest($"/rest/v1/{SessionLimitsTable}?select=*&id=eq.global&limit=1", "GET");
                 var rows = _json.Deserialize<List<Dictionary<string, object>>>(ReadOrThrow(request)) ?? new List<Dictionary<string, object>>();
                 if (rows.Count == 0) return new CastSessionLimitConfig();
                 var row = rows[0];
@@ -122,7 +122,7 @@ namespace Zero.Windows.Core
         {
             try
             {
-                var request = CreateRequest("/rest/v1/zero_cast_daily_limits?select=*&id=eq.global&limit=1", "GET");
+                var request = CreateRequest($"/rest/v1/{DailyLimitsTable}?select=*&id=eq.global&limit=1", "GET");
                 var rows = _json.Deserialize<List<Dictionary<string, object>>>(ReadOrThrow(request)) ?? new List<Dictionary<string, object>>();
                 if (rows.Count == 0) return new CastDailyLimitConfig();
                 var row = rows[0];
@@ -152,7 +152,7 @@ namespace Zero.Windows.Core
                 { "trusted_requesters", string.Join(",", trustedIds ?? Array.Empty<string>()) },
                 { "last_seen", DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture) }
             }});
-            var request = CreateRequest("/rest/v1/zero_devices?on_conflict=device_id", "POST");
+            var request = CreateRequest($"/rest/v1/{DevicesTable}?on_conflict=device_id", "POST");
             request.Headers["Prefer"] = "resolution=merge-duplicates";
             WriteBody(request, body);
             ReadOrThrow(request);
@@ -209,7 +209,7 @@ namespace Zero.Windows.Core
         public void HidePublicPresence(string localDeviceId)
         {
             if (!_config.IsConfigured || string.IsNullOrWhiteSpace(localDeviceId)) return;
-            var request = CreateRequest($"/rest/v1/zero_devices?device_id=eq.{Uri.EscapeDataString(localDeviceId)}", "PATCH");
+            var request = CreateRequest($"/rest/v1/{DevicesTable}?device_id=eq.{Uri.EscapeDataString(localDeviceId)}", "PATCH");
             WriteBody(request, "{\"uid\":null}");
             ReadOrThrow(request);
         }
