@@ -165,8 +165,7 @@ namespace Zero.Windows.Core
             if (string.IsNullOrWhiteSpace(cleanUid)) throw new InvalidOperationException("Enter a UID to search.");
 
             var request = CreateRequest($"/rest/v1/{DevicesTable}?select=*&uid=eq.{Uri.EscapeDataString(cleanUid)}&last_seen=gt.{Uri.EscapeDataString(UtcMinutesAgo(2))}&limit=1", "GET");
-            var json = ReadOrThrow(request);
-            var rows = _json.Deserialize<List<Dictionary<string, object>>>(json) ?? new List<Dictionary<string, object>>();
+            var rows = _json.Deserialize<List<Dictionary<string, object>>>(ReadOrThrow(request)) ?? new List<Dictionary<string, object>>();
             if (rows.Count == 0) return null;
             var row = rows[0];
             var id = Text(row, "device_id");
@@ -372,8 +371,7 @@ namespace Zero.Windows.Core
         {
             var request = CreateRequest("/functions/v1/zero-turn-credentials", "POST");
             WriteBody(request, _json.Serialize(new Dictionary<string, object> { { "device_id", deviceId } }));
-            var json = ReadOrThrow(request);
-            var obj = _json.DeserializeObject(json);
+            var obj = _json.DeserializeObject(ReadOrThrow(request));
             var rows = obj as object[];
             if (rows == null && obj is Dictionary<string, object> d && d.TryGetValue("iceServers", out var nested)) rows = nested as object[];
             var servers = new List<RemoteIceServer>();
