@@ -121,7 +121,7 @@ namespace Zero.Windows.Core
 
         private void SendDiscover() { SendBroadcast(new Dictionary<string, object> { { "protocol", Protocol }, { "type", "DISCOVER" } }); }
         private void SendAnnouncement() { SendBroadcast(DevicePayload()); }
-        private void SendDevice(System.Net.IPEndPoint endpoint) { Send(DevicePayload(), endpoint); }
+        private void SendDevice(IPEndPoint endpoint) { Send(DevicePayload(), endpoint); }
         private Dictionary<string, object> DevicePayload()
         {
             return new Dictionary<string, object>
@@ -142,7 +142,7 @@ namespace Zero.Windows.Core
                 Send(payload, new IPEndPoint(broadcast, DiscoveryPort));
             }
         }
-        private void Send(Dictionary<string, object> payload, System.Net.IPEndPoint endpoint)
+        private void Send(Dictionary<string, object> payload, IPEndPoint endpoint)
         {
             try
             {
