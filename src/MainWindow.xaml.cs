@@ -17,7 +17,7 @@ namespace Zero.Windows;
 /// </summary>
 internal enum HomeTab
 {
-    /// <summary>Aba principal — Contatos (renomeada de Início em v0.7.0-alpha.3 pt38).</summary>
+    /// <summary>Aba principal — Contatos (renomeada de Início em v0.7.0-alpha.3).</summary>
     Home,
     Discovery,
     Sharing,

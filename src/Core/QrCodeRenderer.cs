@@ -9,10 +9,10 @@ namespace Zero.Windows.Core;
 /// <summary>
 /// Renderiza QR a partir do "code string" da Nuvem via ZXing.NET.
 ///
-/// Elvanex v0.7.0-alpha.3 — substitui o endpoint diário públi
+/// Elvanex v0.7.0-alpha.3 — substitui o endpoint diário público
 /// <c>api.qrserver.com</c> que começou a bloquear requests: QR é dado
-/// efêmero, link NÃO deve trafegar pra terceiro (e serviço não-rotulado
-/// como zero-log violaria D12).
+/// efêmero, link NÃO deve trafegar pra terceiro (nem pra serviço
+/// não-rotulado como zero-log).
 ///
 /// Desenha na máquina do caller.
 /// Errorcode H (30% recovery) pra QR ser scanável mesmo com tela
