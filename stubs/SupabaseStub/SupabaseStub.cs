@@ -3,6 +3,7 @@
 // served on loopback only. Usage: SupabaseStub.exe PORT API_KEY [ICE_URL ...]
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -255,7 +256,7 @@ namespace Zero.Windows.Stubs
         {
             object value;
             if (!row.TryGetValue(column, out value) || value == null) return null;
-            return value is bool ? ((bool)value ? "true" : "false") : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+            return value is bool ? ((bool)value ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
         private static string Parameter(List<KeyValuePair<string, string>> query, string name)
@@ -263,7 +264,7 @@ namespace Zero.Windows.Stubs
             return query.Where(pair => pair.Key == name).Select(pair => Uri.UnescapeDataString(pair.Value)).FirstOrDefault();
         }
 
-        private static string Now() { return DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture); }
+        private static string Now() { return DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture); }
 
         private string Error(string message) { return _json.Serialize(new Dictionary<string, object> { { "message", message } }); }
 
